@@ -52,20 +52,23 @@ public class ProgramTests {
         t.Start();
     }
 
-    // Runs the form as Main does, calling check on the window's thread until it holds, the form closes, or 20 s pass.
-    static void Run(string url, Func<ShellForm, bool> check) {
+    // Runs the form as Main does, calling check on the window's thread until it holds, the form closes, or 20 s pass;
+    // false when the time ran out.
+    static bool Run(string url, Func<ShellForm, bool> check) {
         ManualResetEvent closed = new ManualResetEvent(false);
+        bool late = false;
         WindowThread.Add(() => {
             ShellForm f = new ShellForm(url);
             DateTime end = DateTime.Now.AddSeconds(20);
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += delegate { if (check(f) || DateTime.Now > end) { timer.Stop(); f.Close(); } };
+            timer.Tick += delegate { if (check(f) || (late = DateTime.Now > end)) { timer.Stop(); f.Close(); } };
             timer.Start();
             Application.Run(f);
             timer.Dispose();
             closed.Set();
         });
         closed.WaitOne();
+        return !late;
     }
 
     static T Field<T>(ShellForm f, string name) {
@@ -147,17 +150,19 @@ public class ProgramTests {
 
     [Fact]
     public void BrowserThatCannotStartIsLoggedAndClosesTheWindow() {
-        string profile = Path.Combine(Dir, "profile");
+        string profile = Path.Combine(Dir, "profile"), log = Path.Combine(Dir, "启动日志.txt");
+        File.Delete(log);
         if (Directory.Exists(profile)) Directory.Delete(profile, true);
         File.WriteAllText(profile, "");
         bool boxShown = false;
-        Run("http://127.0.0.1:1/", f => {
+        bool closedItself = Run("http://127.0.0.1:1/", f => {
             foreach (Form open in Application.OpenForms)
                 if (open != f) { boxShown = true; open.Close(); break; }
             return false;
         });
         File.Delete(profile);
         Assert.True(boxShown);
-        Assert.Contains("webview2 init failed", File.ReadAllText(Path.Combine(Dir, "启动日志.txt")));
+        Assert.True(closedItself);
+        Assert.Contains("webview2 init failed", File.ReadAllText(log));
     }
 }
