@@ -113,7 +113,9 @@ internal class ShellForm : Form {
         Size = new System.Drawing.Size(1500, 950);
         MinimumSize = new System.Drawing.Size(900, 600);
         BackColor = System.Drawing.Color.FromArgb(15, 23, 42);
-        Padding = new Padding(0);
+        // Docked children would cover every edge and take its WM_NCHITTEST; this 6 px margin leaves the edges
+        // to the form, so WndProc can make them resize borders.
+        Padding = new Padding(6);
 
         // 标题栏
         _bar = new Panel(); _bar.Height = 38; _bar.Dock = DockStyle.Top; _bar.BackColor = System.Drawing.Color.FromArgb(15, 23, 42);

@@ -82,11 +82,15 @@ public class ProgramTests {
         string title = null, page = null;
         int[] layout = null;
         int narrowClose = 0;
+        bool edgesFree = false;
         Run(Program.ReadUrl(), f => {
             title = Field<Label>(f, "_title").Text;
             page = Field<Control>(f, "_web").Text;
             layout = new[] { Field<Panel>(f, "_bar").Width, Field<Label>(f, "_btnClose").Left, Field<Label>(f, "_btnMax").Left,
                 Field<Label>(f, "_btnMin").Left, Field<Label>(f, "_title").Width };
+            // The edges must stay the form's own, or it never gets their WM_NCHITTEST and can't be resized.
+            edgesFree = f.GetChildAtPoint(new System.Drawing.Point(2, 2)) == null
+                && f.GetChildAtPoint(new System.Drawing.Point(f.ClientSize.Width - 3, f.ClientSize.Height - 3)) == null;
             if (title == "希科售后管理系统") return false;
             f.Width = 1000;
             narrowClose = Field<Label>(f, "_btnClose").Left;
@@ -95,8 +99,9 @@ public class ProgramTests {
         server.Stop();
         Assert.Equal("售后 & 工单", title);
         Assert.Contains("工单列表", page);
-        Assert.Equal(new[] { 1500, 1450, 1404, 1358, 1334 }, layout);
-        Assert.Equal(950, narrowClose);
+        Assert.True(edgesFree);
+        Assert.Equal(new[] { 1488, 1438, 1392, 1346, 1322 }, layout);
+        Assert.Equal(938, narrowClose);
     }
 
     [Fact]
