@@ -190,9 +190,10 @@ internal class ShellForm : Form {
     }
 
     /// <summary>
-    /// Only this flag decides the toggle; it changes only here.
+    /// The flag is read back from WindowState first, as snapping can change the state without passing here.
     /// </summary>
     void ToggleMax() {
+        _maximized = WindowState == FormWindowState.Maximized;
         if (_maximized) { WindowState = FormWindowState.Normal; _maximized = false; }
         else { WindowState = FormWindowState.Maximized; _maximized = true; }
     }
