@@ -12,7 +12,7 @@ using Microsoft.Web.WebView2.WinForms;
 // 希科售后桌面端 —— 内置 WebView2 浏览器（无边框自定义标题栏）
 // 地址改“应用地址.txt”即可指向别的系统。
 internal static class Program {
-    static string BaseDir { get { return AppDomain.CurrentDomain.BaseDirectory; } }
+    public static string BaseDir { get { return AppDomain.CurrentDomain.BaseDirectory; } }
     static string CfgPath { get { return Path.Combine(BaseDir, "应用地址.txt"); } }
 
     [STAThread]
@@ -84,10 +84,6 @@ internal static class Program {
         catch (Exception ex) { sb.AppendLine("webview2=NONE (" + ex.GetType().Name + ")"); }
         File.WriteAllText(Path.Combine(BaseDir, "selftest.txt"), sb.ToString(), new UTF8Encoding(false));
     }
-}
-
-internal static class Program2 {
-    public static string BaseDir { get { return AppDomain.CurrentDomain.BaseDirectory; } }
 }
 
 // 自定义标题栏的无边框窗口
@@ -220,7 +216,7 @@ internal class ShellForm : Form {
 
     async void InitWeb() {
         try {
-            string data = Path.Combine(Program2.BaseDir, "profile");
+            string data = Path.Combine(Program.BaseDir, "profile");
             try { Directory.CreateDirectory(data); } catch { }
             // The browser profile lives in a "profile" folder beside the exe; a failed folder
             // creation is left for CreateAsync to report.
