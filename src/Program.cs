@@ -80,7 +80,7 @@ internal static class Program {
         sb.AppendLine("url=" + url);
         sb.AppendLine("cfg=" + CfgPath);
         sb.AppendLine("reachable=" + Reachable(url));
-        try { string v = CoreWebView2Environment.GetAvailableBrowserVersionString(null, null); sb.AppendLine("webview2=" + v); }
+        try { sb.AppendLine("webview2=" + CoreWebView2Environment.GetAvailableBrowserVersionString(null, null)); }
         catch (Exception ex) { sb.AppendLine("webview2=NONE (" + ex.GetType().Name + ")"); }
         File.WriteAllText(Path.Combine(BaseDir, "selftest.txt"), sb.ToString(), new UTF8Encoding(false));
     }
